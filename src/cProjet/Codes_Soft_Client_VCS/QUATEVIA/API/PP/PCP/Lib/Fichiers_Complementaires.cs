@@ -39,8 +39,8 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             //-----------------------------------------------------------------
             try
             {
-                File.Delete(sRepOut + "\\tabcor.txt");
-                File.Delete(sRepOut + "\\tabcor.log.txt");
+                File.Delete(Path.Combine(sRepOut, "tabcor.txt"));
+                File.Delete(Path.Combine(sRepOut, "tabcor.log.txt"));
                 return true;
             }
             catch
@@ -56,10 +56,10 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             //-----------------------------------------------------------------
             try
             {
-                File.Delete(sRepOut + "\\med_ansi.txt");
-                File.Delete(sRepOut + "\\med_ansi.log.txt");
-                File.Delete(sRepOut + "\\med_pat.txt");
-                File.Delete(sRepOut + "\\med_pat.log.txt");
+                File.Delete(Path.Combine(sRepOut, "med_ansi.txt"));
+                File.Delete(Path.Combine(sRepOut, "med_ansi.log.txt"));
+                File.Delete(Path.Combine(sRepOut, "med_pat.txt"));
+                File.Delete(Path.Combine(sRepOut, "med_pat.log.txt"));
                 return true;
             }
             catch
@@ -96,7 +96,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             
             // On stocke les données en table Access
             var oBD = new AccesBD(sCnx);
-            if (!oBD.ImporterFichier(sRepOut + "\\tabcor.txt","TABCOR",1))
+            if (!oBD.ImporterFichier(Path.Combine(sRepOut, "tabcor.txt"),"TABCOR",1))
             {
                 return 5;
             }
@@ -147,7 +147,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             if(File.Exists(sFicFmt)==false)
             	return 2;
             
-            if(oConvert.any2ansi(cheminFichierMedicaments, sRepOut + "\\med_ansi.txt", sRepOut + "\\med_ansi.log.txt", 
+            if(oConvert.any2ansi(cheminFichierMedicaments, Path.Combine(sRepOut, "med_ansi.txt"), Path.Combine(sRepOut, "med_ansi.log.txt"), 
               Convert.ToBoolean("True"), LG_MED, LG_MED,ref lNbLigTot, ref lNbLigRej, ref lNbLigNett)!=0)
             	return 3;
             
@@ -155,13 +155,13 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             	return -1;
             }
             
-            if(any2csvcpt(sRepOut + "\\med_ansi.txt", "med_pat.txt", sRepOut, sFicFmt)!=0)
+            if(any2csvcpt(Path.Combine(sRepOut, "med_ansi.txt"), "med_pat.txt", sRepOut, sFicFmt)!=0)
             	return 4;
             
             AccesBD oBD = new AccesBD(sCnx);
             
             // on lit le nouveau fichier texte pour l'importer
-            if (!oBD.ImporterFichier(sRepOut + "\\med_pat.txt", "MED_PAT",1))
+            if (!oBD.ImporterFichier(Path.Combine(sRepOut, "med_pat.txt"), "MED_PAT",1))
             {
                 return 5;
             }
@@ -192,7 +192,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             string sGate1 = sAnnee + sJourfin[iPeriode - 1];
              
             string sReq1 = "DELETE * FROM MED_PAT_EXP WHERE (DATEDEB<>'01/05/1968') AND ";
-            sReq1 = sReq1 + " CLNG(RIGHT(DATEDEB,4) + MID(DATEDEB,4,2) + LEFT(DATEDEB,2) )>" + sGate1 + ")";
+            sReq1 = sReq1 + " CLNG(RIGHT(DATEDEB,4) + MID(DATEDEB,4,2) + LEFT(DATEDEB,2) )>" + sGate1;
             oBD.doREQ_ACT(sReq1);
             
             // On supprime toute administration de médicaments avant l'entrée.
@@ -230,7 +230,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             {
 	          //********************************************************************
 	
-	          StreamWriter sortie1 = new StreamWriter(sRepOut + "\\med_pat_exp.txt",false, Encoding.Default);
+	          StreamWriter sortie1 = new StreamWriter(Path.Combine(sRepOut, "med_pat_exp.txt"),false, Encoding.Default);
 	          string sReq = "SELECT * FROM EXP_MED ORDER BY NOSEQ";
 	
 	          OleDbConnection oConnect = new OleDbConnection(sCnx);
@@ -277,10 +277,10 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
 	          sortie1.Close();
 	
 	          if (iNb == 0)
-	            File.Delete(sRepOut + "\\med_pat_exp.txt");
+	            File.Delete(Path.Combine(sRepOut, "med_pat_exp.txt"));
 	
 	          //---------------------------------------------- LOG
-	          var sortie2 = new StreamWriter(sRepOut + "\\med_pat.log.txt", false, Encoding.Default);
+	          var sortie2 = new StreamWriter(Path.Combine(sRepOut, "med_pat.log.txt"), false, Encoding.Default);
 	          AccesBD oBDLog = new AccesBD(sCnx);
 	
 	          try
