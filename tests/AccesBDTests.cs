@@ -5,9 +5,6 @@ using System.Text;
 using QUATEVIA.API.PP.UTILS.BD;
 using Xunit;
 
-// AccesBD et CFichComp gardent leur chaîne de connexion dans un champ statique
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Libttficpat.Tests
 {
     public class AccesBDTests
@@ -27,6 +24,7 @@ namespace Libttficpat.Tests
             var oBD = new AccesBD(NouvelleBase(out _));
             Assert.True(oBD.doREQ_ACT("CREATE TABLE T (A TEXT(5), B INTEGER)"));
             Assert.True(oBD.doREQ_ACT("INSERT INTO T VALUES ('x', 7)"));
+            new AccesBD(NouvelleBase(out _)); // une autre instance ne change pas la base de oBD
             Assert.False(oBD.doREQ_ACT("INSERT INTO INCONNUE VALUES (1)"));
             Assert.Equal(7L, oBD.doREQ_SEL("SELECT B FROM T"));
             Assert.Null(oBD.doREQ_SEL("SELECT B FROM INCONNUE"));

@@ -20,6 +20,7 @@ namespace Libttficpat.Tests
         {
             string sCnx = AccesBDTests.NouvelleBase(out string sRep);
             var oFichComp = new CFichComp(sCnx);
+            new CFichComp(AccesBDTests.NouvelleBase(out _)); // une autre instance ne change pas la base de oFichComp
             Assert.Equal(0, oFichComp.CreerTabCor(sTabCor, sFmtTabCor, sRep));
             // une date à 7 chiffres complétée, une date invalide au 01/01/2053
             var dtDates = new AccesBD(sCnx).doREQ_SEL_DT("SELECT DATENT FROM NOSEJ_NOSEQ ORDER BY NOSEQ", "DATES");

@@ -73,9 +73,9 @@ namespace System.Data.OleDb
             }
             if (oImport.Groups[2].Success)
             {
-                return ImporterTexte(oImport.Groups[1].Value, oImport.Groups[2].Value, Path.Combine(oImport.Groups[2].Value, oImport.Groups[3].Value));
+                return ImporterTexte(oImport.Groups[1].Value, oImport.Groups[2].Value, Path.Join(oImport.Groups[2].Value, oImport.Groups[3].Value));
             }
-            return ImporterTexte(oImport.Groups[1].Value, oImport.Groups[4].Value, oImport.Groups[5].Value);
+            return ImporterTexte(oImport.Groups[1].Value, oImport.Groups[4].Value, Path.Join(oImport.Groups[4].Value, oImport.Groups[5].Value));
         }
 
         public object ExecuteScalar() => Preparer().ExecuteScalar();

@@ -9,7 +9,7 @@ namespace QUATEVIA.API.PP.UTILS.BD
 		/// <summary>
 		/// La chaîne de connection, Strictement privée
 		/// </summary>
-		private static string sConnectionBase;
+		private string sConnectionBase;
 		
 		/// <summary>
 		/// Constructeur de la classe AccesBD
@@ -135,7 +135,7 @@ namespace QUATEVIA.API.PP.UTILS.BD
 					sReqImport = "SELECT * INTO " + sNomTable + " FROM [Text;Database=" + oFicInfo.DirectoryName + ";HDR=no;FMT=Delimited].[" + oFicInfo.Name + "]";
 					break;
 				case 2:
-					sReqImport = "SELECT * INTO " + sNomTable + " FROM OPENROWSET('Microsoft.Jet.OLEDB.4.0','Text;Database=" + oFicInfo.DirectoryName + ";','SELECT * FROM " + sNomFichier + "')";
+					sReqImport = "SELECT * INTO " + sNomTable + " FROM OPENROWSET('Microsoft.Jet.OLEDB.4.0','Text;Database=" + oFicInfo.DirectoryName + ";','SELECT * FROM " + oFicInfo.Name + "')";
 					break;
 				default:
 					return false;

@@ -19,7 +19,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
                    ThrowOnUnmappableChar = false)]
       private static extern int any2csvcpt(string sNomFicEnt, string sFicOut, string sNomRepOut, string sFic_Fmt);
         
-        private static string sCnx;
+        private string sCnx;
 
         /// <summary>
         /// Longueur d'un enregistrement médicament = 92
