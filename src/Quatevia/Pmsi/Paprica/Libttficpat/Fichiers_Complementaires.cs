@@ -148,7 +148,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             	return 2;
             
             if(oConvert.any2ansi(cheminFichierMedicaments, Path.Combine(sRepOut, "med_ansi.txt"), Path.Combine(sRepOut, "med_ansi.log.txt"), 
-              Convert.ToBoolean("True"), LG_MED, LG_MED,ref lNbLigTot, ref lNbLigRej, ref lNbLigNett)!=0)
+              true, LG_MED, LG_MED,ref lNbLigTot, ref lNbLigRej, ref lNbLigNett)!=0)
             	return 3;
             
             if(lNbLigRej + lNbLigNett == lNbLigTot) {
