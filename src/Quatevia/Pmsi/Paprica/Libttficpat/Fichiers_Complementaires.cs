@@ -189,10 +189,10 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
 
             int iPeriode = Convert.ToInt32(Periode);
             if (iPeriode == 13) iPeriode= 12;
-            string sGate1 = sAnnee + sJourfin[iPeriode - 1];
+            string sDateFin = sAnnee + sJourfin[iPeriode - 1];
              
             string sReq1 = "DELETE * FROM MED_PAT_EXP WHERE (DATEDEB<>'01/05/1968') AND ";
-            sReq1 = sReq1 + " CLNG(RIGHT(DATEDEB,4) + MID(DATEDEB,4,2) + LEFT(DATEDEB,2) )>" + sGate1;
+            sReq1 = sReq1 + " CLNG(RIGHT(DATEDEB,4) + MID(DATEDEB,4,2) + LEFT(DATEDEB,2) )>" + sDateFin;
             oBD.doREQ_ACT(sReq1);
             
             // On supprime toute administration de médicaments avant l'entrée.
