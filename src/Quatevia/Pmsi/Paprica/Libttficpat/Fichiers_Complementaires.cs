@@ -35,7 +35,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
         private static bool nettoyer_tt_TabCor(string sRepOut)
         {
             //-----------------------------------------------------------------
-            // On va nettoyer tous les fichiers compl  mentaires qui existent
+            // On va nettoyer tous les fichiers complémentaires qui existent
             //-----------------------------------------------------------------
             try
             {
@@ -52,7 +52,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
         private static bool nettoyer_tt_MED(string sRepOut)
         {
             //-----------------------------------------------------------------
-            // On va nettoyer tous les fichiers compl  mentaires qui existent
+            // On va nettoyer tous les fichiers complémentaires qui existent
             //-----------------------------------------------------------------
             try
             {
@@ -71,7 +71,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
         public int CreerTabCor(string NomFic, string sFicFmt, string sRepOut)
         {
             //-----------------------------------------------------------------
-            // On va nettoyer tous les fichiers compl  mentaires qui existent
+            // On va nettoyer tous les fichiers complémentaires qui existent
             //-----------------------------------------------------------------
             if (!nettoyer_tt_TabCor(sRepOut)) 
             {
