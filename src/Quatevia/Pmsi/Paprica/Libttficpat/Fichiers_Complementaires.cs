@@ -206,8 +206,8 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
             //********************************************************************
 	         oBD.doREQ_ACT("DROP TABLE MED_PAT_SUM");
 	         oBD.doREQ_ACT("CREATE TABLE MED_PAT_SUM (FINESS TEXT(9),ADMNOSEJ TEXT(20),CODEUCD TEXT(15),NOMBRE DOUBLE,DATEDEB TEXT(10),MONTANT DOUBLE)");
-	         oBD.doREQ_ACT("INSERT INTO  MED_PAT_SUM SELECT MED_PAT_EXP.FINESS, MED_PAT_EXP.ADMNOSEJ, MED_PAT_EXP.CODEUCD, MED_PAT_EXP.NOMBRE, MED_PAT_EXP.DATEDEB, MED_PAT_EXP.MONTANT\r\n" +
-				                       "\t\t\t\t\t\t\t\t\t\t\t\tFROM MED_PAT_EXP ORDER BY MED_PAT_EXP.FINESS, MED_PAT_EXP.ADMNOSEJ, MED_PAT_EXP.CODEUCD");
+	         oBD.doREQ_ACT("INSERT INTO  MED_PAT_SUM SELECT MED_PAT_EXP.FINESS, MED_PAT_EXP.ADMNOSEJ, MED_PAT_EXP.CODEUCD, MED_PAT_EXP.NOMBRE, MED_PAT_EXP.DATEDEB, MED_PAT_EXP.MONTANT " +
+				                       "FROM MED_PAT_EXP ORDER BY MED_PAT_EXP.FINESS, MED_PAT_EXP.ADMNOSEJ, MED_PAT_EXP.CODEUCD");
 	         oBD.doREQ_ACT("CREATE INDEX idx_med_24 ON MED_PAT_SUM(ADMNOSEJ) WITH IGNORE NULL");
 	         
 	         // on cree une table vide pour la sortie
@@ -286,9 +286,9 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
 	          try
 	          {
                 // On efface toutes les lignes qui ne sont pas en table EXP_MED
-                oBDLog.doREQ_ACT("DELETE * FROM  MED_PAT_EXP WHERE CPTENR  IN (SELECT MED_PAT_EXP.CPTENR\r\n" +
-					              "\t\t\t\t\t\t\t\t\t\tFROM MED_PAT_EXP LEFT JOIN NOSEJ_NOSEQ ON MED_PAT_EXP.ADMNOSEJ = NOSEJ_NOSEQ.NOSEJ\r\n" +
-					              "\t\t\t\t\t\t\t\t\t\tWHERE (((NOSEJ_NOSEQ.NOSEQ) Is Null)))");
+                oBDLog.doREQ_ACT("DELETE * FROM  MED_PAT_EXP WHERE CPTENR  IN (SELECT MED_PAT_EXP.CPTENR " +
+					              "FROM MED_PAT_EXP LEFT JOIN NOSEJ_NOSEQ ON MED_PAT_EXP.ADMNOSEJ = NOSEJ_NOSEQ.NOSEJ " +
+					              "WHERE (((NOSEJ_NOSEQ.NOSEQ) Is Null)))");
                 //****************************************************************
                 sortie2.WriteLine("--------------------------------------------------------------------");
                 sortie2.WriteLine("Enregistrements médicament non exportés");
