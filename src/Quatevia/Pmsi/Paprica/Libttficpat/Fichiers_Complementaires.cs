@@ -12,11 +12,7 @@ namespace Quatevia.Pmsi.Paprica.Libttficpat
     {
         [DllImport("any2csv", EntryPoint = "any2csvcpt", 
                    CharSet = CharSet.Ansi, 
-                   SetLastError = false, 
-                   ExactSpelling = false, 
-                   PreserveSig = true, 
-                   CallingConvention = CallingConvention.Cdecl, 
-                   ThrowOnUnmappableChar = false)]
+                   CallingConvention = CallingConvention.Cdecl)]
       private static extern int any2csvcpt(string sNomFicEnt, string sFicOut, string sNomRepOut, string sFic_Fmt);
         
         private string sCnx;
