@@ -36,10 +36,10 @@ namespace QUATEVIA.API.PP.UTILS.BD
 		///</example>
 		public DataSet doREQ_SEL_DS(string sRequete, string sNomTable)
 		{
-			using(var accesBD = new OleDbDataAdapter(sRequete, sConnectionBase))
+			using(var oAdapter = new OleDbDataAdapter(sRequete, sConnectionBase))
 			{
 				var dsDataSet = new DataSet();
-				accesBD.Fill(dsDataSet, sNomTable);
+				oAdapter.Fill(dsDataSet, sNomTable);
 				return dsDataSet;
 			}
 		}
@@ -53,10 +53,10 @@ namespace QUATEVIA.API.PP.UTILS.BD
 		/// <returns>Un objet DataTable</returns>
 		public DataTable doREQ_SEL_DT(string sRequete, string sNomTable)
 		{
-			using(var accesBD = new OleDbDataAdapter(sRequete, sConnectionBase))
+			using(var oAdapter = new OleDbDataAdapter(sRequete, sConnectionBase))
 			{
 				var dsDataSet = new DataSet();
-				accesBD.Fill(dsDataSet, sNomTable);
+				oAdapter.Fill(dsDataSet, sNomTable);
 				return dsDataSet.Tables[sNomTable];
 			}
 		}
